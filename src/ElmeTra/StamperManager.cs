@@ -58,8 +58,8 @@ namespace ElmeTra
         /// </summary>
         public static bool bStop = false;//js端主动关闭标志
         /// <summary>
-        /// Set only by UKeyDeviceListenerThread. Nothing shown here clears it, so once it is set
-        /// every later SM2 stamp in the process aborts.
+        /// Set by UKeyDeviceListenerThread and cleared by InitUKey, so a key put back in stamps
+        /// again after InitUKey.
         /// </summary>
         public static bool bUkeyPullout = false;//ukey被拔出标志
         public static Thread ukeyDeviceListener = null;
@@ -285,7 +285,7 @@ namespace ElmeTra
             {
                 ukeyInterface.SKF_CloseApplication(hAppHandle);
                 ukeyInterface.SKF_DisConnectDev(hDevHandle);
-                ukeyInterface.SKF_DisConnectDev(hContainer);
+                ukeyInterface.SKF_CloseContainer(hContainer);
                 return (int)ret;
             }
             X509CertificateParser sigCertificateParser = new X509CertificateParser();
@@ -297,6 +297,12 @@ namespace ElmeTra
             algrithmOID = sigCert.SigAlgOid;
             chain = new X509Certificate[1];
             chain[0] = sigCert;
+            if (ukeyDeviceListener == null || !ukeyDeviceListener.IsAlive)
+            {
+                ukeyDeviceListener = new Thread(StamperManager.UKeyDeviceListenerThread);
+                ukeyDeviceListener.Start(ukeyInterface);
+            }
+            bUkeyPullout = false;
             return 0;
         }
         /// <summary>
@@ -659,9 +665,6 @@ namespace ElmeTra
             }
             else if (nRotate == 90)
             {
-                // For 90 and 270 the offsets near the left and bottom edges skip nMinX and nMinY
-                // in some branches, so a crop box that does not start at the origin shifts those
-                // stamps.
                 if (alignType == AlignType.LEFTTOP)
                 {
                     nLeftDownX = xOffset + nMinX;
@@ -679,14 +682,14 @@ namespace ElmeTra
                 else if (alignType == AlignType.RIGHTBOTTOM)
                 {
                     nLeftDownX = nMaxX - xOffset - nImgWidth;
-                    nLeftDownY = yOffset;
+                    nLeftDownY = yOffset + nMinY;
                     nRightUpX = nLeftDownX + nImgWidth;
                     nRightUpY = nLeftDownY + nImgHeight;
                 }
                 else if (alignType == AlignType.LEFTBOTTOM)
                 {
-                    nLeftDownX = xOffset;
-                    nLeftDownY = yOffset;
+                    nLeftDownX = xOffset + nMinX;
+                    nLeftDownY = yOffset + nMinY;
                     nRightUpX = nLeftDownX + nImgWidth;
                     nRightUpY = nLeftDownY + nImgHeight;
                 }
@@ -1267,10 +1270,8 @@ namespace ElmeTra
                                 float fheight = stampInfo.imgData.Height;
                                 int nImgWidth = Convert.ToInt32(fwidth);
                                 int nImgHeight = Convert.ToInt32(fheight);
-                                // Here the width and height are used as PDF points directly,
-                                // without the millimetre conversion that DoStampToFile applies.
-                                double dWidth = stampInfo.dWidth;
-                                double dHeight = stampInfo.dHeight;
+                                double dWidth = 72 * stampInfo.dWidth / 25.4;
+                                double dHeight = 72 * stampInfo.dHeight / 25.4;
                                 nImgWidth = Convert.ToInt32(dWidth);
                                 nImgHeight = Convert.ToInt32(dHeight);
                                 if ((bStop == true) || (bUkeyPullout == true))

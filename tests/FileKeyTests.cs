@@ -85,6 +85,8 @@ namespace ElmeTra.Tests
 
             Assert.Equal(-1, manager.DoStampToFile(pdf, out error));
             stopper.Join();
+            // The writer thread closes the pipe; the next Init connects again once it has.
+            SpinWait.SpinUntil(() => StamperManager.clientStream == null, 5000);
         }
     }
 }

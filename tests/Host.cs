@@ -56,28 +56,40 @@ namespace ElmeTra.Tests
             setenv("SKF_STUB_DIR", UKeyRoot, 1);
         }
 
+        /// <summary>
+        /// A new server instance waits before the last one closes: a client that connects while
+        /// the only instance is being closed would be dropped with it.
+        /// </summary>
         private static void Serve()
         {
-            byte[] block = new byte[4096];
             while (true)
             {
-                using (NamedPipeServerStream pipe = new NamedPipeServerStream("stamppdfnamedpipe", PipeDirection.In))
+                NamedPipeServerStream pipe = new NamedPipeServerStream("stamppdfnamedpipe", PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
+                pipe.WaitForConnection();
+                Thread reader = new Thread(() => Read(pipe));
+                reader.IsBackground = true;
+                reader.Start();
+            }
+        }
+
+        private static void Read(NamedPipeServerStream pipe)
+        {
+            byte[] block = new byte[4096];
+            using (pipe)
+            {
+                try
                 {
-                    pipe.WaitForConnection();
-                    try
+                    while (true)
                     {
-                        while (true)
+                        pipe.ReadExactly(block);
+                        lock (messages)
                         {
-                            pipe.ReadExactly(block);
-                            lock (messages)
-                            {
-                                messages.Add(Encoding.Unicode.GetString(block).TrimEnd('\0'));
-                            }
+                            messages.Add(Encoding.Unicode.GetString(block).TrimEnd('\0'));
                         }
                     }
-                    catch (EndOfStreamException)
-                    {
-                    }
+                }
+                catch (EndOfStreamException)
+                {
                 }
             }
         }

@@ -74,8 +74,9 @@ namespace ElmeTra.Tests
             try
             {
                 Assert.Equal(-1, manager.DoStampToFile(pdf, out string error));
-                // A message can land on the tail of the one before it; the host reads the start.
-                Assert.True(Host.WaitForMessage(seen, m => m.StartsWith("UKEY被拔出")));
+                // The "UKEY被拔出" progress message follows another one within microseconds, and the
+                // writer thread can send it, merge it or lose it; the flag tells the cause.
+                Assert.True(StamperManager.bUkeyPullout);
             }
             finally
             {

@@ -962,6 +962,8 @@ namespace ElmeTra
                                         else
                                             SetStampPipeMessage("签章操作被终止");
                                         reader.Close();
+                                        // Not signed yet, so the stamper can't be closed; the finally block skips it.
+                                        stamper = null;
                                         return -1;
                                     }
                                     MakeSM2Signature.SignDetached(appearance, pks, chain, null, null, null, 0, CryptoStandard.CADES);

@@ -74,7 +74,7 @@ static object *find(void *handle, enum kind kind)
 	return NULL;
 }
 
-static ULONG open_object(object *parent, const char *name, enum kind kind, ULONG missing, void **handle)
+static ULONG create_object(object *parent, const char *name, enum kind kind, ULONG missing, void **handle)
 {
 	const char *root = getenv("SKF_STUB_DIR");
 	char path[PATH_MAX];
@@ -101,6 +101,16 @@ static ULONG open_object(object *parent, const char *name, enum kind kind, ULONG
 	objects = o;
 	*handle = (void *)o->id;
 	return SAR_OK;
+}
+
+/* Opens a device, or an application or container under its open parent (the kind before it). */
+static ULONG open_object(void *hParent, const char *name, enum kind kind, ULONG missing, void **handle)
+{
+	pthread_mutex_lock(&lock);
+	object *parent = kind == DEVICE ? NULL : find(hParent, kind - 1);
+	ULONG ret = kind != DEVICE && !parent ? SAR_INVALIDHANDLEERR : create_object(parent, name, kind, missing, handle);
+	pthread_mutex_unlock(&lock);
+	return ret;
 }
 
 static ULONG close_object(void *handle, enum kind kind)
@@ -144,10 +154,7 @@ ULONG SKF_WaitForDevEvent(char *szDevName, ULONG *pulDevNameLen, ULONG *pulEvent
 
 ULONG SKF_ConnectDev(char *szName, void **phDev)
 {
-	pthread_mutex_lock(&lock);
-	ULONG ret = open_object(NULL, szName, DEVICE, SAR_DEVICE_REMOVED, phDev);
-	pthread_mutex_unlock(&lock);
-	return ret;
+	return open_object(NULL, szName, DEVICE, SAR_DEVICE_REMOVED, phDev);
 }
 
 ULONG SKF_DisConnectDev(void *hDev)
@@ -157,11 +164,7 @@ ULONG SKF_DisConnectDev(void *hDev)
 
 ULONG SKF_OpenApplication(void *hDev, char *szAppName, void **phApplication)
 {
-	pthread_mutex_lock(&lock);
-	object *dev = find(hDev, DEVICE);
-	ULONG ret = dev ? open_object(dev, szAppName, APPLICATION, SAR_APPLICATION_NOT_EXISTS, phApplication) : SAR_INVALIDHANDLEERR;
-	pthread_mutex_unlock(&lock);
-	return ret;
+	return open_object(hDev, szAppName, APPLICATION, SAR_APPLICATION_NOT_EXISTS, phApplication);
 }
 
 ULONG SKF_CloseApplication(void *hApplication)
@@ -193,11 +196,7 @@ ULONG SKF_VerifyPIN(void *hApplication, ULONG ulPINType, char *szPIN, ULONG *pul
 
 ULONG SKF_OpenContainer(void *hApplication, char *szContainerName, void **phContainer)
 {
-	pthread_mutex_lock(&lock);
-	object *app = find(hApplication, APPLICATION);
-	ULONG ret = app ? open_object(app, szContainerName, CONTAINER, SAR_FILE_NOT_EXIST, phContainer) : SAR_INVALIDHANDLEERR;
-	pthread_mutex_unlock(&lock);
-	return ret;
+	return open_object(hApplication, szContainerName, CONTAINER, SAR_FILE_NOT_EXIST, phContainer);
 }
 
 ULONG SKF_CloseContainer(void *hContainer)

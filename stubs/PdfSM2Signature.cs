@@ -40,6 +40,7 @@ namespace iTextSharp.text.pdf
         public PdfSM2SignatureAppearance(PdfSignatureAppearance appearance)
         {
             Appearance = appearance;
+            Appearance.Acro6Layers = true;
         }
 
         public void SetLocation(string location)

@@ -26,6 +26,7 @@ namespace ElmeTra.Tests
             var names = fields.GetSignatureNames();
             Assert.Equal(new[] { 1, 1, 2, 2, 3, 3 }, names.Select(n => (int)fields.GetFieldPositions(n)[0]).OrderBy(p => p));
             Assert.All(names, n => Assert.True(fields.VerifySignature(n).Verify(), n));
+            Assert.False(Host.HasAppearanceLayer(pdf, "n4"));
             Assert.True(Host.WaitForMessage(seen, m => m.Contains(pdf) && m.Contains("签章")));
         }
 

@@ -238,6 +238,19 @@ namespace ElmeTra.Tests
             return fields.GetSignatureNames().Select(n => fields.GetFieldPositions(n).Take(5).ToArray()).ToArray();
         }
 
+        /// <summary>Whether any signature's appearance holds an XObject layer of that name.</summary>
+        public static bool HasAppearanceLayer(string pdf, string layer)
+        {
+            AcroFields fields = new PdfReader(pdf).AcroFields;
+            return fields.GetSignatureNames().Any(n => HasXObject(fields.GetFieldItem(n).GetWidget(0).GetAsDict(PdfName.Ap).GetAsStream(PdfName.N), new PdfName(layer)));
+        }
+
+        private static bool HasXObject(PdfDictionary form, PdfName name)
+        {
+            PdfDictionary xobjects = form.GetAsDict(PdfName.Resources)?.GetAsDict(PdfName.Xobject);
+            return xobjects != null && (xobjects.Contains(name) || xobjects.Keys.Any(k => HasXObject(xobjects.GetAsStream(k), name)));
+        }
+
         private static byte[] Png(int width, int height)
         {
             MemoryStream raw = new MemoryStream();

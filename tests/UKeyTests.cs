@@ -20,6 +20,7 @@ namespace ElmeTra.Tests
 
             Assert.Equal(2, Host.SignaturePositions(pdf).Length);
             Host.VerifyWithBouncyCastle(pdf, Host.UKeyCertificate());
+            Assert.False(Host.HasAppearanceLayer(pdf, "n4"));
             manager.UninitUKey();
         }
 

@@ -889,6 +889,7 @@ namespace ElmeTra
                                     // version of the input.
                                     stamper = PdfStamper.CreateSignature(reader, os, '\0', null, true);
                                     PdfSignatureAppearance appearance = stamper.SignatureAppearance;
+                                    appearance.Acro6Layers = true;
                                     appearance.Location = "Example Seal Office";
                                     appearance.Reason = "";
                                     Rectangle rect = CalcProperPos_iText5(pageRect, nImgWidth, nImgHeight, stampInfo.alignType, stampInfo.x, stampInfo.y, nRotation);//iTextSharp 获取的页面范围已经剔除了页面旋转的影响

@@ -14,7 +14,8 @@ namespace ElmeTra.Tests
         public void InitAndDoStampToFile_SignEveryChosenPageWithEveryStamp()
         {
             string pdf = Host.MakePdf(3);
-            Host.WriteParameters("3,1-2", Host.Stamp(0, 0), Host.Stamp(1, 1));
+            // The ranges overlap on the last page, which is stamped twice.
+            Host.WriteParameters("3,1-3", Host.Stamp(0, 0), Host.Stamp(1, 1));
             StamperManager manager = new StamperManager();
             int seen = Host.MessageCount;
             Assert.Equal(1, Host.Init(manager, Host.RsaFiles.Value.cert, Host.RsaFiles.Value.key, out string error));
@@ -24,7 +25,7 @@ namespace ElmeTra.Tests
             Assert.Equal("", error);
             AcroFields fields = new PdfReader(pdf).AcroFields;
             var names = fields.GetSignatureNames();
-            Assert.Equal(new[] { 1, 1, 2, 2, 3, 3 }, names.Select(n => (int)fields.GetFieldPositions(n)[0]).OrderBy(p => p));
+            Assert.Equal(new[] { 1, 1, 2, 2, 3, 3, 3, 3 }, names.Select(n => (int)fields.GetFieldPositions(n)[0]).OrderBy(p => p));
             Assert.All(names, n => Assert.True(fields.VerifySignature(n).Verify(), n));
             Assert.False(Host.HasAppearanceLayer(pdf, "n4"));
             Assert.True(Host.WaitForMessage(seen, m => m.Contains(pdf) && m.Contains("签章")));
@@ -67,15 +68,30 @@ namespace ElmeTra.Tests
             Host.WriteParameters("");
             Assert.Equal(0, manager.DoStampToFile(Host.MakePdf(1), out error));
             Assert.Equal("没有获取到签章选项", error);
+
+            // A page list that matches no page fails, and the caller's PDF stays as it was.
+            string pdf = Host.MakePdf(1);
+            byte[] original = File.ReadAllBytes(pdf);
+            Host.WriteParameters("7", Host.Stamp(0, 0));
+            Assert.Equal(0, manager.DoStampToFile(pdf, out error));
+            Assert.Equal(original, File.ReadAllBytes(pdf));
         }
 
         [Fact]
         public void StopPDFStamp_EndsARunningStamp()
         {
             string pdf = Host.MakePdf(60);
+            byte[] original = File.ReadAllBytes(pdf);
             Host.WriteParameters("", Host.Stamp(1, 0));
             StamperManager manager = new StamperManager();
+            // A stop before the first stamp leaves the caller's PDF as it was.
             Assert.Equal(1, Host.Init(manager, Host.RsaFiles.Value.cert, Host.RsaFiles.Value.key, out string error));
+            manager.StopPDFStamp();
+            Assert.Equal(-1, manager.DoStampToFile(pdf, out error));
+            Assert.Equal(original, File.ReadAllBytes(pdf));
+            SpinWait.SpinUntil(() => StamperManager.clientStream == null, 5000);
+
+            Assert.Equal(1, Host.Init(manager, Host.RsaFiles.Value.cert, Host.RsaFiles.Value.key, out error));
             int seen = Host.MessageCount;
             Thread stopper = new Thread(() =>
             {
@@ -85,6 +101,7 @@ namespace ElmeTra.Tests
             stopper.Start();
 
             Assert.Equal(-1, manager.DoStampToFile(pdf, out error));
+            Assert.Equal(original, File.ReadAllBytes(pdf));
             stopper.Join();
             // The writer thread closes the pipe; the next Init connects again once it has.
             SpinWait.SpinUntil(() => StamperManager.clientStream == null, 5000);

@@ -36,6 +36,12 @@ namespace ElmeTra.Tests
 
             Assert.Equal(new float[] { 2, 20, 30, 133, 115 }, Host.SignaturePositions(pdf).Single());
             Host.VerifyWithBouncyCastle(pdf, Host.UKeyCertificate());
+
+            // A page list that matches no page fails, and the caller's PDF stays as it was.
+            byte[] stamped = File.ReadAllBytes(pdf);
+            Host.WriteParameters("5", Host.Stamp(0, 0));
+            Assert.Equal(0, manager.DoStampToFileByUKey(pdf, out error));
+            Assert.Equal(stamped, File.ReadAllBytes(pdf));
             manager.UninitUKey();
         }
 
@@ -75,8 +81,7 @@ namespace ElmeTra.Tests
             try
             {
                 Assert.Equal(-1, manager.DoStampToFile(pdf, out string error));
-                // The "UKEY被拔出" progress message follows another one within microseconds, and the
-                // writer thread can send it, merge it or lose it; the flag tells the cause.
+                // The listener thread's flag tells the cause.
                 Assert.True(StamperManager.bUkeyPullout);
             }
             finally

@@ -51,7 +51,7 @@ namespace ElmeTra
                 string strSignFile = "";
                 int nRetryTimes = 0;
                 // Calls the service until it reports a nonzero length, with 100 ms between calls,
-                // and throws after the sixth call.
+                // and throws when the sixth call still reports none.
                 while (nSignLen == 0)
                 {
                     // Sent as Base64 with line breaks; the length passed is that of the encoded
@@ -61,7 +61,7 @@ namespace ElmeTra
                     signService.GetSignData(this.strURL, strUserName, strClientFlag, strMessage, nMessageLen, ref strSignFile, ref nSignLen);
                     System.Threading.Thread.Sleep(100);
                     nRetryTimes++;
-                    if (nRetryTimes > 5)
+                    if (nSignLen == 0 && nRetryTimes > 5)
                     {
                         throw new Exception("从服务端获取签名数据失败");
                     }

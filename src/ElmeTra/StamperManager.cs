@@ -44,7 +44,7 @@ namespace ElmeTra
         /// </summary>
         public static NamedPipeClientStream  clientStream = null;
         public static Thread myThread = null;
-        public static AutoResetEvent autoEvent = null;
+        public static AutoResetEvent autoEvent = new AutoResetEvent(false);
         /// <summary>
         /// Holds one progress message as UTF-16 bytes, which leaves room for at most 2048
         /// characters. A longer message makes Encoding.GetBytes throw ArgumentException in
@@ -77,17 +77,16 @@ namespace ElmeTra
         private String strPin = "";
         /// <summary>
         /// Background writer for the progress pipe. Each wake-up sends the whole 4096-byte buffer,
-        /// trailing zeros included, and then clears it. Messages set between two wake-ups overwrite
-        /// each other, so only the latest one is sent. The loop never exits, so the thread lives as
-        /// long as the process.
+        /// trailing zeros included, and then clears it, under the buffer's lock; a message set in
+        /// the meantime waits for the buffer to be cleared. The loop never exits, so the thread
+        /// lives as long as the process.
         /// </summary>
         public static void StampMessageProc()
         {
-            autoEvent = new AutoResetEvent(false);
-            Array.Clear(byteStampMsg, 0, byteStampMsg.Length);
             while (true)
             {
                 if (autoEvent.WaitOne())
+                lock (byteStampMsg)
                 {
                     // A stop request closes the pipe instead of sending, and every later
                     // SetStampPipeMessage then becomes a no-op until Init or InitUKey reconnects.
@@ -104,7 +103,7 @@ namespace ElmeTra
                         clientStream.Write(byteStampMsg, 0, byteStampMsg.Length);
                     }
                     Array.Clear(byteStampMsg, 0, byteStampMsg.Length);
-                    autoEvent.Reset();
+                    Monitor.PulseAll(byteStampMsg);
                 }
             }
         }
@@ -174,7 +173,7 @@ namespace ElmeTra
             if (strPriv != "")
             {
                 //从文件加载签章证书和密钥
-                TextReader keyTr = new StreamReader(strPriv);
+                using TextReader keyTr = new StreamReader(strPriv);
                 PemReader pemReader = new PemReader(keyTr);
                 AsymmetricCipherKeyPair kp = pemReader.ReadObject() as AsymmetricCipherKeyPair;
                 if (kp == null)
@@ -190,7 +189,7 @@ namespace ElmeTra
                 }
             }
             X509CertificateParser cp = new X509CertificateParser();
-            X509Certificate cert = cp.ReadCertificate(new FileStream(strCrt, FileMode.Open, FileAccess.Read));
+            X509Certificate cert = cp.ReadCertificate(File.ReadAllBytes(strCrt));
             if (cert == null)
             {
                 error = "解析证书失败";
@@ -263,6 +262,8 @@ namespace ElmeTra
             {
                 ukeyInterface.SKF_CloseApplication(hAppHandle);
                 ukeyInterface.SKF_DisConnectDev(hDevHandle);
+                hAppHandle = IntPtr.Zero;
+                hDevHandle = IntPtr.Zero;
                 return (int)ret;
             }
             //读取签章证书
@@ -271,6 +272,8 @@ namespace ElmeTra
             {
                 ukeyInterface.SKF_CloseApplication(hAppHandle);
                 ukeyInterface.SKF_DisConnectDev(hDevHandle);
+                hAppHandle = IntPtr.Zero;
+                hDevHandle = IntPtr.Zero;
                 return (int)ret;
             }
             //导出签章证书
@@ -286,6 +289,9 @@ namespace ElmeTra
                 ukeyInterface.SKF_CloseApplication(hAppHandle);
                 ukeyInterface.SKF_DisConnectDev(hDevHandle);
                 ukeyInterface.SKF_CloseContainer(hContainer);
+                hContainer = IntPtr.Zero;
+                hAppHandle = IntPtr.Zero;
+                hDevHandle = IntPtr.Zero;
                 return (int)ret;
             }
             X509CertificateParser sigCertificateParser = new X509CertificateParser();
@@ -813,6 +819,7 @@ namespace ElmeTra
             String csPdfFile = strPDFFile;
             String csTmpPdfFile = "";
             PdfStamper stamper = null;
+            FileStream os = null;
             PdfReader reader = null;
             try
             {
@@ -845,7 +852,7 @@ namespace ElmeTra
                         {
                             if (bStop == true)
                             {
-                                if (csPdfFile != "")
+                                if (csPdfFile != strPDFFile)
                                     File.Delete(csPdfFile);
                                 if (csTmpPdfFile != "")
                                     File.Delete(csTmpPdfFile);
@@ -859,7 +866,7 @@ namespace ElmeTra
                             {
                                 if (bStop == true)
                                 {
-                                    if (csPdfFile != "")
+                                    if (csPdfFile != strPDFFile)
                                         File.Delete(csPdfFile);
                                     SetStampPipeMessage("签章操作被终止");
                                     return -1;
@@ -882,7 +889,7 @@ namespace ElmeTra
                                 nImgHeight = Convert.ToInt32(dHeight);
                                 if (this.algrithmOID != OID_CERT_SIGNATURE_ALG_SM3SM2)
                                 {
-                                    FileStream os = new FileStream(csPdfTmpFile, FileMode.Create);
+                                    os = new FileStream(csPdfTmpFile, FileMode.Create);
                                     // The last argument, true, opens the file in append mode, so
                                     // the new signature is added as an incremental update and
                                     // earlier signatures keep verifying. '\0' keeps the PDF
@@ -907,7 +914,7 @@ namespace ElmeTra
                                     if (bStop == true)
                                     {
                                         //终止签章操作
-                                        if (csPdfFile != "")
+                                        if (csPdfFile != strPDFFile)
                                             File.Delete(csPdfFile);
                                         SetStampPipeMessage("签章操作被终止");
                                         reader.Close();
@@ -919,7 +926,7 @@ namespace ElmeTra
                                     if((bStop == true)||(bUkeyPullout == true))
                                     {
                                         //终止签章操作
-                                        if (csPdfFile != "")
+                                        if (csPdfFile != strPDFFile)
                                             File.Delete(csPdfFile);
                                         if(bUkeyPullout == true)
                                             SetStampPipeMessage("UKEY被拔出");
@@ -928,7 +935,7 @@ namespace ElmeTra
                                         reader.Close();
                                         return -1;
                                     }
-                                    FileStream os = new FileStream(csPdfTmpFile, FileMode.Create);
+                                    os = new FileStream(csPdfTmpFile, FileMode.Create);
                                     stamper = PdfStamper.CreateSM2Signature(reader, os, '\0', null, true);
                                     PdfSM2SignatureAppearance appearance = stamper.SM2SignatureAppearance;
                                     appearance.SetLocation("Example Seal Office");
@@ -956,7 +963,7 @@ namespace ElmeTra
                                     if ((bStop == true) || (bUkeyPullout == true))
                                     {
                                         //终止签章操作
-                                        if (csPdfFile != "")
+                                        if (csPdfFile != strPDFFile)
                                             File.Delete(csPdfFile);
                                         if (bUkeyPullout == true)
                                             SetStampPipeMessage("UKEY被拔出");
@@ -973,7 +980,7 @@ namespace ElmeTra
                                     if ((bStop == true) || (bUkeyPullout == true))
                                     {
                                         //终止签章操作
-                                        if (csPdfFile != "")
+                                        if (csPdfFile != strPDFFile)
                                             File.Delete(csPdfFile);
                                         if (bUkeyPullout == true)
                                             SetStampPipeMessage("UKEY被拔出");
@@ -986,16 +993,16 @@ namespace ElmeTra
                                 SetStampPipeMessage("对文件" + strPDFFile + "第" + (j + 1) + "页进行第" + (k + 1) + "个签章已完成");
                                 // The reader must be closed before the previous file is deleted,
                                 // because it still holds that file open. On the first pass
-                                // csPdfFile is the caller's own PDF, so the input is removed here,
-                                // and line 871 later writes the final result back to that path.
+                                // csPdfFile is the caller's own PDF, which is kept; the final
+                                // result is copied back to that path at the end.
                                 reader.Close();
-                                if (csPdfFile != "")
+                                if (csPdfFile != strPDFFile)
                                     File.Delete(csPdfFile);
                                 // A new reader opens on the file just written only while another
-                                // stamp remains, either on a later page or on the last page. After
-                                // the final stamp the reader stays closed, which is why the later
-                                // Close calls find nothing open.
-                                if ((j < (nPages - 1)) || ((j == (nPages - 1)) && (k < (stampInfos.Count - 1))))
+                                // stamp remains, either in a later range, on a later page or on the
+                                // last page. After the final stamp the reader stays closed, which
+                                // is why the later Close calls find nothing open.
+                                if ((i < (nRanges - 1)) || (j < (nPages - 1)) || ((j == (nPages - 1)) && (k < (stampInfos.Count - 1))))
                                     reader = new PdfReader(csPdfTmpFile);
                                 // From now on csPdfFile names the newest output, which is the file
                                 // that is deleted next time and copied out at the end.
@@ -1038,24 +1045,30 @@ namespace ElmeTra
                 {
                     reader.Close();
                 }
-                // Deletes whatever file the chain last produced. After an exception part-way
-                // through, that can be the caller's original PDF or the only partial result.
-                if (csPdfFile != "")
+                if (os != null)
+                    os.Close();
+                // Deletes the newest file of the chain; the caller's original PDF is never
+                // deleted, so a failure leaves it as it was.
+                if (csPdfFile != strPDFFile)
                     File.Delete(csPdfFile);
             }
             return ret;
         }
         /// <summary>
-        /// Encodes the message as UTF-16 at the start of the shared buffer and wakes the writer
-        /// thread. A shorter message than the previous one is safe only because the writer clears
-        /// the buffer after each send.
+        /// Waits until the writer thread has sent and cleared the previous message, then encodes
+        /// this one as UTF-16 at the start of the shared buffer and wakes the writer thread.
         /// </summary>
         private void SetStampPipeMessage(String csMsg)
         {
-            if (clientStream != null)
+            lock (byteStampMsg)
             {
-                Encoding.Unicode.GetBytes(csMsg, 0, csMsg.Length, byteStampMsg, 0);
-                autoEvent.Set();
+                while (byteStampMsg[0] != 0 || byteStampMsg[1] != 0)
+                    Monitor.Wait(byteStampMsg);
+                if (clientStream != null)
+                {
+                    Encoding.Unicode.GetBytes(csMsg, 0, csMsg.Length, byteStampMsg, 0);
+                    autoEvent.Set();
+                }
             }
         }
         /// <summary>
@@ -1115,10 +1128,10 @@ namespace ElmeTra
             {
                 return ar;
             }
-            // NUL also acts as a separator, so a C-style terminator at the end of the string
-            // splits off as a part of its own.
+            // NUL also acts as a separator, so a C-style terminator at the end of the string ends
+            // the list; empty parts, as after a trailing comma, are skipped.
             char[] separator = new char[] { ',', '\0' };
-            string[] pages = strPageInfo.Split(separator);
+            string[] pages = strPageInfo.Split(separator, StringSplitOptions.RemoveEmptyEntries);
             //首先对包含单页或页段进行解析
             int nRanges = pages.Length;
             separator[0] = '-';
@@ -1227,6 +1240,7 @@ namespace ElmeTra
             }
             String csPdfFile = strPDFFile;
             String csTmpPdfFile = "";
+            FileStream os = null;
             try
             {
                 if (arrPageRanges.Count == 0)
@@ -1246,7 +1260,7 @@ namespace ElmeTra
                         {
                             if (bStop == true)
                             {
-                                if (csPdfFile != "")
+                                if (csPdfFile != strPDFFile)
                                     File.Delete(csPdfFile);
                                 if (csTmpPdfFile != "")
                                     File.Delete(csTmpPdfFile);
@@ -1260,7 +1274,7 @@ namespace ElmeTra
                             {
                                 if (bStop == true)
                                 {
-                                    if (csPdfFile != "")
+                                    if (csPdfFile != strPDFFile)
                                         File.Delete(csPdfFile);
                                     SetStampPipeMessage("签章操作被终止");
                                     return -1;
@@ -1280,7 +1294,7 @@ namespace ElmeTra
                                 if ((bStop == true) || (bUkeyPullout == true))
                                 {
                                     //终止签章操作
-                                    if (csPdfFile != "")
+                                    if (csPdfFile != strPDFFile)
                                         File.Delete(csPdfFile);
                                     if (bUkeyPullout == true)
                                         SetStampPipeMessage("UKEY被拔出");
@@ -1289,7 +1303,7 @@ namespace ElmeTra
                                     reader.Close();
                                     return -1;
                                 }
-                                FileStream os = new FileStream(csPdfTmpFile, FileMode.Create);
+                                os = new FileStream(csPdfTmpFile, FileMode.Create);
                                 PdfStamper stamper = PdfStamper.CreateSM2Signature(reader, os, '\0', null, true);
                                 PdfSM2SignatureAppearance appearance = stamper.SM2SignatureAppearance;
                                 appearance.SetLocation("Example Seal Office");
@@ -1303,7 +1317,7 @@ namespace ElmeTra
                                 if ((bStop == true) || (bUkeyPullout == true))
                                 {
                                     //终止签章操作
-                                    if (csPdfFile != "")
+                                    if (csPdfFile != strPDFFile)
                                         File.Delete(csPdfFile);
                                     if (bUkeyPullout == true)
                                         SetStampPipeMessage("UKEY被拔出");
@@ -1318,7 +1332,7 @@ namespace ElmeTra
                                 if ((bStop == true) || (bUkeyPullout == true))
                                 {
                                     //终止签章操作
-                                    if (csPdfFile != "")
+                                    if (csPdfFile != strPDFFile)
                                         File.Delete(csPdfFile);
                                     if (bUkeyPullout == true)
                                         SetStampPipeMessage("UKEY被拔出");
@@ -1328,13 +1342,14 @@ namespace ElmeTra
                                     return -1;
                                 }
                                 // The stamper is closed only after the signature is written; an
-                                // abort before this point leaves the temp output stream open.
+                                // abort before this point leaves it unclosed, and the finally block
+                                // closes its output stream.
                                 stamper.Close();
                                 SetStampPipeMessage("对文件" + strPDFFile + "第" + (j + 1) + "页进行第" + (k + 1) + "个签章已完成");
                                 reader.Close();
-                                if (csPdfFile != "")
+                                if (csPdfFile != strPDFFile)
                                     File.Delete(csPdfFile);
-                                if ((j < (nPages - 1)) || ((j == (nPages - 1)) && (k < (stampInfos.Count - 1))))
+                                if ((i < (nRanges - 1)) || (j < (nPages - 1)) || ((j == (nPages - 1)) && (k < (stampInfos.Count - 1))))
                                     reader = new PdfReader(csPdfTmpFile);
                                 csPdfFile = csPdfTmpFile;
                             }
@@ -1365,7 +1380,9 @@ namespace ElmeTra
             finally
             {
                 reader.Close();
-                if (csPdfFile != "")
+                if (os != null)
+                    os.Close();
+                if (csPdfFile != strPDFFile)
                     File.Delete(csPdfFile);
             }
             return ret;

@@ -903,7 +903,7 @@ namespace ElmeTra
                                     appearance.SetVisibleSignature(rect, j + 1, null);
                                     appearance.Layer2Text = "";
                                     appearance.Image = stampInfo.imgData;
-                                    appearance.CertificationLevel = (int)PdfSignatureAppearance.NOT_CERTIFIED;
+                                    appearance.CertificationLevel = PdfSignatureAppearance.NOT_CERTIFIED;
                                     IExternalSignature pks = new PrivateKeySignature(pk, "SHA-256");
                                     // Estimated size 0 lets iText reserve its default space for
                                     // the CMS container, and passing no CRL, OCSP or TSA means the
@@ -943,7 +943,7 @@ namespace ElmeTra
                                     appearance.SetVisibleSignature(rect, j + 1, null);
                                     appearance.SetLayer2Text("");
                                     appearance.SetImage(stampInfo.imgData);
-                                    appearance.SetCertificationLevel((int)PdfSignatureAppearance.NOT_CERTIFIED);
+                                    appearance.SetCertificationLevel(PdfSignatureAppearance.NOT_CERTIFIED);
                                     IExternalSignature pks;
                                     // Signs on the USB key when InitUKey left a container open;
                                     // otherwise each SM2 signature goes to the remote service
@@ -1311,7 +1311,7 @@ namespace ElmeTra
                                 appearance.SetVisibleSignature(rect, j + 1, null);
                                 appearance.SetLayer2Text("");
                                 appearance.SetImage(stampInfo.imgData);
-                                appearance.SetCertificationLevel((int)PdfSignatureAppearance.NOT_CERTIFIED);
+                                appearance.SetCertificationLevel(PdfSignatureAppearance.NOT_CERTIFIED);
                                 SM2UKeySignature pks = new SM2UKeySignature();
                                 pks.SetUKeyInfo(ref ukeyInterface, hContainer);
                                 if ((bStop == true) || (bUkeyPullout == true))

@@ -46,7 +46,7 @@ namespace Com.SM
 			byte[] b = new byte[8];
 			for(int i = 0; i < 8; i++)
 			{
-				b[i] = (byte)(0xff & (long)(num >> (i*8)));
+				b[i] = (byte)(0xff & (num >> (i*8)));
 			}
 			return b;
 		}
@@ -304,7 +304,7 @@ namespace Com.SM
 					// right, so "1F" gives 15 + 1*16 = 31.
 					algorism = c - 55;
 				}
-				result += System.Convert.ToInt32(System.Math.Pow(16, System.Convert.ToDouble(max - i)) * algorism);
+				result += System.Convert.ToInt32(System.Math.Pow(16, max - i) * algorism);
 			}
 			return result;
 		}
@@ -454,7 +454,7 @@ namespace Com.SM
 				char c = binary[i - 1];
 				// Each '0' or '1' is weighted by its position from the right, e.g. "101" gives 5.
 				int algorism = c - '0';
-				result += System.Convert.ToInt32(System.Math.Pow(2, System.Convert.ToDouble(max - i)) * algorism);
+				result += System.Convert.ToInt32(System.Math.Pow(2, max - i) * algorism);
 			}
 			return result;
 		}

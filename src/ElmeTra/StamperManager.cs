@@ -802,8 +802,6 @@ namespace ElmeTra
         {
             strError = "";
             String tmpDir = System.IO.Path.GetTempPath();
-            String strTmpDir = tmpDir;
-            strTmpDir.TrimEnd(new char[] { '\\' });
             // GetTempPath already ends with a backslash, so the temp paths contain a doubled
             // separator, which Windows path handling accepts.
             tmpDir += "\\";
@@ -875,18 +873,13 @@ namespace ElmeTra
                                 StampOption stampInfo = stampInfos[k] as StampOption;
                                 String csPdfTmpFile = tmpDir;
                                 csPdfTmpFile += System.IO.Path.GetRandomFileName();
-                                float fwidth = stampInfo.imgData.Width;
-                                float fheight = stampInfo.imgData.Height;
-                                int nImgWidth = Convert.ToInt32(fwidth);
-                                int nImgHeight = Convert.ToInt32(fheight);
                                 // Converts the width and height from the parameter file from
                                 // millimetres to PDF points (72 per inch, 25.4 mm per inch).
-                                // Example: 40 mm becomes 113.39 and is rounded to 113 points. The
-                                // image's own pixel size is read above and then discarded.
+                                // Example: 40 mm becomes 113.39 and is rounded to 113 points.
                                 double dWidth = 72 * stampInfo.dWidth / 25.4;
                                 double dHeight = 72 * stampInfo.dHeight / 25.4;
-                                nImgWidth = Convert.ToInt32(dWidth);
-                                nImgHeight = Convert.ToInt32(dHeight);
+                                int nImgWidth = Convert.ToInt32(dWidth);
+                                int nImgHeight = Convert.ToInt32(dHeight);
                                 if (this.algrithmOID != OID_CERT_SIGNATURE_ALG_SM3SM2)
                                 {
                                     os = new FileStream(csPdfTmpFile, FileMode.Create);
@@ -1081,8 +1074,6 @@ namespace ElmeTra
         {
             ArrayList arrStampInfos = new ArrayList();
             String tmpDir = System.IO.Path.GetTempPath();
-            String strTmpDir = tmpDir;
-            strTmpDir.TrimEnd(new char[] { '\\' });
             tmpDir += "\\signpdfparameter.txt";
             FileStream file = new FileStream(tmpDir, FileMode.Open);
             int nLength = Convert.ToInt32(file.Length);
@@ -1186,10 +1177,7 @@ namespace ElmeTra
             strPDFFile = "";
             strCrtFile = "";
             strKeyFile = "";
-            ArrayList arrStampInfos = new ArrayList();
             String tmpDir = System.IO.Path.GetTempPath();
-            String strTmpDir = tmpDir;
-            strTmpDir.TrimEnd(new char[] { '\\' });
             tmpDir += "\\signpdfparameter1.txt";
             FileStream file = new FileStream(tmpDir, FileMode.Open);
             int nLength = Convert.ToInt32(file.Length);
@@ -1220,8 +1208,6 @@ namespace ElmeTra
         {
             strError = "";
             String tmpDir = System.IO.Path.GetTempPath();
-            String strTmpDir = tmpDir;
-            strTmpDir.TrimEnd(new char[] { '\\' });
             tmpDir += "\\";
             int ret = 1;
             //获取签章参数
@@ -1283,14 +1269,10 @@ namespace ElmeTra
                                 StampOption stampInfo = stampInfos[k] as StampOption;
                                 String csPdfTmpFile = tmpDir;
                                 csPdfTmpFile += System.IO.Path.GetRandomFileName();
-                                float fwidth = stampInfo.imgData.Width;
-                                float fheight = stampInfo.imgData.Height;
-                                int nImgWidth = Convert.ToInt32(fwidth);
-                                int nImgHeight = Convert.ToInt32(fheight);
                                 double dWidth = 72 * stampInfo.dWidth / 25.4;
                                 double dHeight = 72 * stampInfo.dHeight / 25.4;
-                                nImgWidth = Convert.ToInt32(dWidth);
-                                nImgHeight = Convert.ToInt32(dHeight);
+                                int nImgWidth = Convert.ToInt32(dWidth);
+                                int nImgHeight = Convert.ToInt32(dHeight);
                                 if ((bStop == true) || (bUkeyPullout == true))
                                 {
                                     //终止签章操作

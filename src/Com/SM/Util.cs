@@ -322,9 +322,8 @@ namespace Com.SM
 			for (int i = 0; i < max; i++)
 			{
 				char c = hex[i];
-				char c1 = c;
 				// Characters outside 0-9 and A-F add nothing, e.g. "A3" gives "10100011".
-				switch (c1)
+				switch (c)
 				{
 				case '0':
 					result += "0000";

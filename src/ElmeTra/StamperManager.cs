@@ -344,7 +344,7 @@ namespace ElmeTra
         /// </summary>
         private bool IsSignified(PdfReader reader)
         {
-            int count = reader.GetNumberOfPdfObjects();
+            int count = reader.XrefSize;
             for (int i = 1; i <= count; i++)
             {
                 PdfObject obj = reader.GetPdfObject(i);

@@ -32,7 +32,7 @@ namespace ElmeTra
         /// </summary>
         public void GetAlignType()
         {
-            alignType = (AlignType)(1 + 2 * (iX != 0 ? 1 : 0) + (iY != 0 ? 1 : 0));
+            alignType = iX == 0 ? (iY == 0 ? AlignType.LEFTBOTTOM : AlignType.LEFTTOP) : (iY == 0 ? AlignType.RIGHTBOTTOM : AlignType.RIGHTTOP);
         }
     }
 }

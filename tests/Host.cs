@@ -117,14 +117,14 @@ namespace ElmeTra.Tests
         public static int Init(StamperManager manager, string cert, string key, out string error)
         {
             int ret = manager.Init("", "", "", cert, key, out error);
-            StamperManager.myThread.IsBackground = true;
+            StamperManager.stampMessageThread.IsBackground = true;
             return ret;
         }
 
         public static int InitUKey(StamperManager manager, string pin = "123456", string device = "UKEY1")
         {
             int ret = manager.InitUKey(device, "APP1", "CON1", pin);
-            StamperManager.myThread.IsBackground = true;
+            StamperManager.stampMessageThread.IsBackground = true;
             if (StamperManager.ukeyDeviceListener != null)
                 StamperManager.ukeyDeviceListener.IsBackground = true;
             return ret;

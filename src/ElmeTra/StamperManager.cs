@@ -43,7 +43,7 @@ namespace ElmeTra
         /// writer thread and one stop flag serve all StamperManager objects.
         /// </summary>
         public static NamedPipeClientStream  clientStream = null;
-        public static Thread myThread = null;
+        public static Thread stampMessageThread = null;
         public static AutoResetEvent autoEvent = new AutoResetEvent(false);
         /// <summary>
         /// Holds one progress message as UTF-16 bytes, which leaves room for at most 2048
@@ -163,10 +163,10 @@ namespace ElmeTra
                 clientStream = new NamedPipeClientStream("stamppdfnamedpipe");
                 clientStream.Connect();
             }
-            if (myThread == null)
+            if (stampMessageThread == null)
             {
-                myThread = new Thread(StamperManager.StampMessageProc);
-                myThread.Start();
+                stampMessageThread = new Thread(StamperManager.StampMessageProc);
+                stampMessageThread.Start();
             }
             //设置签章参数
             bStop = false;
@@ -221,10 +221,10 @@ namespace ElmeTra
                 clientStream = new NamedPipeClientStream("stamppdfnamedpipe");
                 clientStream.Connect();
             }
-            if (myThread == null)
+            if (stampMessageThread == null)
             {
-                myThread = new Thread(StamperManager.StampMessageProc);
-                myThread.Start();
+                stampMessageThread = new Thread(StamperManager.StampMessageProc);
+                stampMessageThread.Start();
             }
             //设置签章参数
             bStop = false;

@@ -70,7 +70,7 @@ namespace ElmeTra
         private ArrayList arrPageRanges;
         //UKEY 签章属性
         private ShuttleCSP3000 ukeyInterface;
-        private String algrithmOID = "";
+        private String algorithmOID = "";
         private String strDevice = "";
         private String strApplication = "";
         private String strContainer = "";
@@ -197,7 +197,7 @@ namespace ElmeTra
             }
             // The certificate's signature algorithm OID chooses between the RSA and SM2 branches
             // when stamping.
-            algrithmOID = cert.SigAlgOid;
+            algorithmOID = cert.SigAlgOid;
             chain = new X509Certificate[1];
             chain[0] = cert;
             error = "";
@@ -300,7 +300,7 @@ namespace ElmeTra
             {
                 return -2;
             }
-            algrithmOID = sigCert.SigAlgOid;
+            algorithmOID = sigCert.SigAlgOid;
             chain = new X509Certificate[1];
             chain[0] = sigCert;
             if (ukeyDeviceListener == null || !ukeyDeviceListener.IsAlive)
@@ -342,7 +342,7 @@ namespace ElmeTra
         /// is, whether the file already holds a signature. The scan visits every object, so it
         /// takes time linear in the object count.
         /// </summary>
-        private bool IsSignified(PdfReader reader)
+        private bool IsSigned(PdfReader reader)
         {
             int count = reader.XrefSize;
             for (int i = 1; i <= count; i++)
@@ -880,7 +880,7 @@ namespace ElmeTra
                                 double dHeight = 72 * stampInfo.dHeight / 25.4;
                                 int nImgWidth = Convert.ToInt32(dWidth);
                                 int nImgHeight = Convert.ToInt32(dHeight);
-                                if (this.algrithmOID != OID_CERT_SIGNATURE_ALG_SM3SM2)
+                                if (this.algorithmOID != OID_CERT_SIGNATURE_ALG_SM3SM2)
                                 {
                                     os = new FileStream(csPdfTmpFile, FileMode.Create);
                                     // The last argument, true, opens the file in append mode, so

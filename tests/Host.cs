@@ -226,7 +226,7 @@ namespace ElmeTra.Tests
                     signedBytes.Write(bytes, range.GetAsNumber(i).IntValue, range.GetAsNumber(i + 1).IntValue);
                 CmsSignedData cms = new CmsSignedData(new CmsProcessableByteArray(signedBytes.ToArray()), sig.GetAsString(PdfName.Contents).GetOriginalBytes());
                 SignerInformation signer = cms.GetSignerInfos().GetSigners().Single();
-                Assert.Equal(StamperManager.OID_CERT_SIGNATURE_ALG_SM3SM2, signer.SignatureAlgorithm.Algorithm.Id);
+                Assert.Equal("1.2.156.10197.1.501", signer.SignatureAlgorithm.Algorithm.Id);
                 Assert.True(signer.Verify(cert), name);
             }
         }

@@ -344,7 +344,8 @@ namespace ElmeTra
         /// </summary>
         private bool IsSigned(PdfReader reader)
         {
-            int count = reader.XrefSize;
+            // The highest object number; object 0 is never in use.
+            int count = reader.XrefSize - 1;
             for (int i = 1; i <= count; i++)
             {
                 PdfObject obj = reader.GetPdfObject(i);
